@@ -18,7 +18,8 @@ namespace UsbPortScout
         public const string Owner = "Belvelor";
         public const string Repo = "usbportscout-releases";
         // raw.githubusercontent.com serves version.json almost immediately; api.github.com is cached and was behind by hours
-        private const string Raw = "https://raw.githubusercontent.com/" + Owner + "/" + Repo + "/main/";
+        // The USBPORTSCOUT_RELEASES setting points the app at another release site (a test site, say).
+        private static string Raw { get { return Environment.GetEnvironmentVariable("USBPORTSCOUT_RELEASES") ?? "https://raw.githubusercontent.com/" + Owner + "/" + Repo + "/main/"; } }
         private const string AssetName = "USBPortScout.exe";
         // Shown to people who can't be updated in place (e.g. the app is run from a protected folder)
         public static string ReleasesPage { get { return "https://belvelor.example/usbportscout/"; } }
@@ -77,7 +78,7 @@ namespace UsbPortScout
         // or the swap failed, or null on success.
         public static async Task<string> InstallAsync(Release rel, IProgress<int> progress)
         {
-            string exe = Process.GetCurrentProcess().MainModule.FileName;
+            string exe = ProgramFile;
             string dir = Path.GetDirectoryName(exe);
             string tmp = Path.Combine(dir, AssetName + ".download");
             string old = exe + ".old";
@@ -122,7 +123,7 @@ namespace UsbPortScout
         {
             try
             {
-                string old = Process.GetCurrentProcess().MainModule.FileName + ".old";
+                string old = ProgramFile + ".old";
                 for (int i = 0; i < 10 && File.Exists(old); i++)
                 {
                     try { File.Delete(old); }
@@ -131,6 +132,9 @@ namespace UsbPortScout
             }
             catch { }
         }
+
+        // This program's .exe; the process's main module is the runtime itself where one runs the .exe (Mono).
+        private static string ProgramFile { get { return Assembly.GetEntryAssembly().Location; } }
 
         private static void TryDelete(string f) { try { if (File.Exists(f)) File.Delete(f); } catch { } }
 
