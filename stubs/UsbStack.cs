@@ -40,8 +40,7 @@ namespace UsbPortScout
                 {
                     if (w.Groups[1].Success) l.Values[w.Groups[1].Value] = w.Groups[2].Value;
                     else if (w.Groups[3].Success) l.Values[w.Groups[3].Value] = w.Groups[4].Value;
-                    else if (l.First == null) l.First = w.Value;
-                    else l.Flags.Add(w.Value);
+                    else { l.Flags.Add(w.Value); if (l.First == null) l.First = w.Value; }
                 }
                 lines.Add(l);
             }
