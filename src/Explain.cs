@@ -31,16 +31,14 @@ namespace UsbPortScout
                 case ConnStatus.Connected:
                     return "A device is plugged in and Windows is talking to it normally.";
                 case ConnStatus.FailedEnumeration:
-                    return "Something is plugged in, but it didn't answer Windows properly when it was connected. " +
-                           "Usually a faulty device or cable, or dirty or damaged contacts in the port. Try another device here, " +
-                           "and this device in another port, to tell which one is at fault.";
+                    return "Something is plugged in but didn't answer Windows properly. Usually a faulty device or cable, or dirty " +
+                           "contacts in the port: try another device here to tell which.";
                 case ConnStatus.GeneralFailure:
                     return "The port reports a fault it can't name. Unplug the device, wait a few seconds and plug it back in; " +
-                           "if it keeps failing, try another device to see whether the port itself is bad.";
+                           "if it keeps failing, try another device.";
                 case ConnStatus.Overcurrent:
-                    return "The device drew more power than the port allows, so the port switched its power off to protect the PC. " +
-                           "Unplug it: a shorted cable, a bent pin or a power-hungry device (a bus-powered drive, a phone) is the usual cause. " +
-                           "The port may stay off until the PC is restarted.";
+                    return "The device drew too much power, so the port switched off to protect the PC. Unplug it: a shorted cable " +
+                           "or bent pin is the usual cause. The port may stay off until a restart.";
                 case ConnStatus.NotEnoughPower:
                     return "The device needs more power than this port can give. Plug it straight into the PC instead of a hub, " +
                            "or use a hub with its own power supply.";
