@@ -20,7 +20,6 @@ namespace UsbPortScout
             {
                 var s = Regex.Replace(Name, @"\((R|TM)\)", "", RegexOptions.IgnoreCase);
                 s = Regex.Replace(s, "extensible host controller", "xHCI", RegexOptions.IgnoreCase);
-                s = Regex.Replace(s, "enhanced host controller", "EHCI", RegexOptions.IgnoreCase);
                 int dash = s.IndexOf(" - ", StringComparison.Ordinal);
                 if (dash > 0) s = s.Substring(0, dash);
                 return Regex.Replace(s, @"\s+", " ").Trim();
