@@ -16,7 +16,7 @@ namespace UsbPortScout {
         // to the base. Skus may be several, comma-separated.
         public static readonly Layout.Family[] Families = {
       F("dc3217","3rd gen","NUC Ice Canyon (DC3217IYE)","DC3217IYE","D33217GKE",
-        "A2, IR", "DC, HDMI, HDMI, LAN, A2, A2", "", "", "", "H2",
+        "A2, IR", "DC, HDMI, HDMI, LAN, A2, A2", "", "", "PWR", "H2",
         "Front: 1x USB 2.0. Rear: 2x USB 2.0. Inside: spare port on the front-panel USB header. Power button is on top.",""),
             F("nuc5ry","5th gen","NUC5 Rock Canyon","NUC5i3RYH, NUC5i3RYK, NUC5i5RYH, NUC5i5RYK, NUC5i7RYH, NUC5i3RYHS, NUC5i3RYHSN, NUC5i5RYHS","NUC5i3RYB, NUC5i5RYB, NUC5i7RYB",
                 "A3, A3C, AUDIO, IR", "DC, MDP, LAN, A3, A3, MHDMI", "", "KLOCK", "PWR","H2, H2",
