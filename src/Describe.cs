@@ -257,7 +257,7 @@ namespace UsbPortScout
                 // A new line starts only when the word would pass the width and the line already
                 // holds something. A single word longer than the width therefore stays whole on
                 // its own line instead of looping or being split.
-                if (col + w.Length > width && col > 0) { sb.AppendLine(); col = 0; }
+                if (col + 1 + w.Length > width && col > 0) { sb.AppendLine(); col = 0; }
                 // The separating space counts toward the column, so a full line can reach the
                 // width but a word plus its space never goes past it.
                 if (col > 0) { sb.Append(' '); col++; }
