@@ -37,6 +37,7 @@ namespace UsbPortScout
         private string _pendingErrorKey;
         private int _pendingErrorCount;
         private bool _done;
+        private bool _detected;   // the last scan showed a new device that is still being set up or checked
         private ScanResult _last;
 
         public TestWizard(PortMap map, ToolTip tip, Action<string> highlight, Action changed)
@@ -182,6 +183,7 @@ namespace UsbPortScout
             if (_idx < 0 || _done) return;
             foreach (var p in r.Physical) if (p.Active == null) _baseline[p.Key] = "empty";
             var appeared = r.Physical.Where(p => p.Active != null && (!_baseline.TryGetValue(p.Key, out var b0) || b0 == "empty")).ToList();
+            _detected = appeared.Count > 0;
             if (appeared.Count == 0) { _pendingErrorKey = null; return; }   // a changed device on a busy port (e.g. BitLocker drive added) isn't a "new" port
 
             // Prefer a port that can actually work; a half-enumerated error usually clears a couple of seconds later.
@@ -246,7 +248,7 @@ namespace UsbPortScout
         // after 12 s with nothing, nudge; after 25 s, suggest DEAD (the main "no light" case)
         private void Tick()
         {
-            if (_idx < 0 || _done) return;
+            if (_idx < 0 || _done || _detected) return;
             double secs = (DateTime.Now - _stepStart).TotalSeconds;
             if (secs > 25)
                 _result.Text = $"Still nothing detected after {(int)secs} s.\n" +
