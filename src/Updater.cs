@@ -93,6 +93,7 @@ namespace UsbPortScout
             }
             catch (UnauthorizedAccessException) { return "NOWRITE"; }
             catch (WebException we) when (we.InnerException is UnauthorizedAccessException) { return "NOWRITE"; }
+            catch (WebException we) { TryDelete(tmp); return "The download failed, so nothing was changed: " + we.Message; }
             byte[] data = File.ReadAllBytes(tmp);
             if (data.Length < 10000 || data[0] != (byte)'M' || data[1] != (byte)'Z')   // sanity: PE signature
             { TryDelete(tmp); return "The download didn't look like a Windows program, so it was thrown away."; }
