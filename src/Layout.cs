@@ -251,12 +251,12 @@ namespace UsbPortScout
                 float totalW = row.Sum(p => p.W) + 20 * (row.Count - 1);
                 // Spare width in the row is shared equally among its panels, so every box in a row
                 // is stretched by the same amount.
-                float px = 10, row_gap_w = (canvasW - 20 - totalW) / row.Count;
+                float px = 10, spareW = (canvasW - 20 - totalW) / row.Count;
                 foreach (var p in row)
                 {
                     // In a row of several panels, a panel shorter than 70% of the row height keeps
                     // its own height instead of being stretched to the row's.
-                    float boxW = p.W + row_gap_w, boxH = row.Count > 1 && p.H < rowH * 0.7f ? p.H : rowH;
+                    float boxW = p.W + spareW, boxH = row.Count > 1 && p.H < rowH * 0.7f ? p.H : rowH;
                     boxes.Add(new Box(px, py, boxW, boxH, p.Title));
                     PlacePanel(p, f, px, py, boxW, boxH, marks, slots);
                     px += boxW + 20;
@@ -281,12 +281,12 @@ namespace UsbPortScout
         {
             // Counting is by CountKey, so all USB-A tokens (A2, A3, A10, A2C …) share one count
             // and one numbering per panel. H2 and H3 are counted separately.
-            var dup = p.Rows.SelectMany(r => r).SelectMany(i => i.Stack).Where(t => IsUsbToken(t)).GroupBy(CountKey).ToDictionary(g => g.Key, g => g.Count()); // (group is by CountKey, so A2 and A2C count together)
+            var counts = p.Rows.SelectMany(r => r).SelectMany(i => i.Stack).Where(IsUsbToken).GroupBy(CountKey).ToDictionary(g => g.Key, g => g.Count());
             var seen = new Dictionary<string, int>();
             float totalH = p.Rows.Sum(row => (p.Inside ? 52f : RowH) + (row.Max(i => i.Stack.Count) - 1) * StackGap);
             // Rows are centred vertically in the space between the title band and the 10 bottom
             // margin, and are never placed above the band.
-            float baseY = by + 34 + Math.Max(0, (bh - 34 - 10 - totalH) / 2);   // centered in the panel
+            float baseY = by + 34 + Math.Max(0, (bh - 34 - 10 - totalH) / 2);
             foreach (var row in p.Rows)
             {
                 float rowW = row.Sum(i => i.Width);
@@ -308,10 +308,10 @@ namespace UsbPortScout
                         // index is the 1-based position of this port among its kind on this panel,
                         // in row order, left to right and top to bottom within a stack.
                         seen[key] = seen.TryGetValue(key, out var n) ? n + 1 : 1;
-                        int index = seen[key], total = dup[key];
+                        int index = seen[key], total = counts[key];
                         string pos = it.Stack.Count > 1 ? (si == 0 ? "top" : si == it.Stack.Count - 1 ? "bottom" : "middle") : null;
-                        string label, label2, slotId;
-                        if (kind == "header") { label = "Inside: " + (t == "H3" ? "USB 3" : "USB 2.0") + " header port" + (total > 1 ? " " + index : ""); label2 = (t == "H3" ? "USB 3" : "USB 2.0") + " header" + (total > 1 ? " " + index : ""); }
+                        string label, shortLabel, slotId;
+                        if (kind == "header") { label = "Inside: " + (t == "H3" ? "USB 3" : "USB 2.0") + " header port" + (total > 1 ? " " + index : ""); shortLabel = (t == "H3" ? "USB 3" : "USB 2.0") + " header" + (total > 1 ? " " + index : ""); }
                         else
                         {
                             string num = total > 1 ? " #" + index : "";
@@ -327,14 +327,14 @@ namespace UsbPortScout
                             // every other item is called "right".
                             if (p.Rows.Count > 1 && p.Code == "R" && f.RearIsPlate) ofTotal = " (row " + (p.Rows.IndexOf(row) + 1) + " from the top" + (row.Count(i => i.Stack.Any(IsUsbToken)) > 1 ? ", " + (row.IndexOf(it) == 0 ? "left" : "right") : "") + ")";
                             label = p.Prefix + " " + kind + num + ofTotal;
-                            label2 = p.ShortPrefix + " " + (kind == "Thunderbolt" ? (total > 1 ? "TB" : "TB/USB-C") : (kind == "USB-A" ? "USB-A" : kind == "USB-C" ? "USB-C" : kind)) + num;
+                            shortLabel = p.ShortPrefix + " " + (kind == "Thunderbolt" ? (total > 1 ? "TB" : "TB/USB-C") : (kind == "USB-A" ? "USB-A" : kind == "USB-C" ? "USB-C" : kind)) + num;
                         }
                         // Example: the second USB-A on the rear becomes "R_A2". H3 headers use
                         // "HS" and H2 headers use "H", and each kind is numbered separately, so
                         // ids stay distinct within a panel.
                         slotId = p.Code + "_" + (kind == "USB-A" ? "A" : kind == "USB-C" ? "C" : kind == "Thunderbolt" ? "TB" : (t == "H3" ? "HS" : "H")) + index;
                         // Header slots are shifted 97.5 to the left of the item centre.
-                        slots.Add(new Slot(slotId, label, label2, KindOf(t), Spec(t), cx - (KindOf(t) == SlotKind.Header ? 97.5f : 0), cy) { Token = t });
+                        slots.Add(new Slot(slotId, label, shortLabel, KindOf(t), Spec(t), cx - (KindOf(t) == SlotKind.Header ? 97.5f : 0), cy) { Token = t });
                     }
                     px += it.Width;
                 }
