@@ -172,7 +172,7 @@ namespace UsbPortScout {
         static Layout.Family Effective(Layout.Family f, string sku) {
             // Variants are checked in the order they were added, and the first one listing the SKU
             // wins. A SKU named in two revisions only ever gets the earlier one.
-            foreach (var (skus, rows) in f.Variants) {
+            foreach (var (skus, revision) in f.Variants) {
                 // Exact, case-sensitive match against the trimmed SKU strings. A SKU must be
                 // spelled in the revision exactly as in the family's own list, or the base layout
                 // is used.
@@ -185,10 +185,10 @@ namespace UsbPortScout {
                         FrontTitle = f.FrontTitle, RearTitle = f.RearTitle, RearIsPlate = f.RearIsPlate,
                         LeftTitle = f.LeftTitle, RightTitle = f.RightTitle, Match = f.Match, Display = f.Display,
                         Laptop = f.Laptop,
-                        Note = rows.Note ?? f.Note,
-                        Front = rows.Front ?? f.Front, Rear = rows.Rear ?? f.Rear,
-                        Left = rows.Left ?? f.Left, Right = rows.Right ?? f.Right, Top = rows.Top ?? f.Top,
-                        Inside = rows.Inside ?? f.Inside };
+                        Note = revision.Note ?? f.Note,
+                        Front = revision.Front ?? f.Front, Rear = revision.Rear ?? f.Rear,
+                        Left = revision.Left ?? f.Left, Right = revision.Right ?? f.Right, Top = revision.Top ?? f.Top,
+                        Inside = revision.Inside ?? f.Inside };
                 }
             }
             // No revision lists this SKU, so the shared family object is returned as is.
