@@ -68,7 +68,7 @@ namespace UsbPortScout
                 Tag = "v" + v.ToString(3),
                 Notes = Str(json, "notes") ?? "",
                 DownloadUrl = url,
-                Sha256 = Str(json, "sha256") == null ? null : Str(json, "sha256").ToLowerInvariant(),
+                Sha256 = Str(json, "sha256")?.ToLowerInvariant(),
                 PageUrl = ReleasesPage
             };
         }
@@ -95,7 +95,7 @@ namespace UsbPortScout
             catch (WebException we) when (we.InnerException is UnauthorizedAccessException) { return "NOWRITE"; }
             catch (WebException we) { TryDelete(tmp); return "The download failed, so nothing was changed: " + we.Message; }
             byte[] data = File.ReadAllBytes(tmp);
-            if (data.Length < 10000 || data[0] != (byte)'M' || data[1] != (byte)'Z')   // sanity: PE signature
+            if (data.Length < 10000 || data[0] != 'M' || data[1] != 'Z')   // sanity: PE signature
             { TryDelete(tmp); return "The download didn't look like a Windows program, so it was thrown away."; }
             if (rel.Sha256 != null)
             {
