@@ -32,7 +32,7 @@ namespace UsbPortScout
         private readonly Button _btnDead = new Button();
         private readonly Button _btnNext = new Button();
         private readonly Button _btnClose = new Button();
-        private readonly System.Windows.Forms.Timer _tick = new System.Windows.Forms.Timer { Interval = 1000 };
+        private readonly Timer _tick = new Timer { Interval = 1000 };
         private readonly Dictionary<string, string> _results = new Dictionary<string, string>();
         private string _pendingErrorKey;
         private int _pendingErrorCount;
