@@ -24,8 +24,6 @@ namespace UsbPortScout
         // Shown to people who can't be updated in place (e.g. the app is run from a protected folder)
         public static string ReleasesPage { get { return "https://belvelor.example/usbportscout/"; } }
 
-        // Older .NET defaults may not enable TLS 1.2, so every request forces it on and sends a User-Agent.
-
         public static Version Current { get { return Assembly.GetExecutingAssembly().GetName().Version; } }
         public static string CurrentText { get { return string.Format("{0}.{1}.{2}", Current.Major, Current.Minor, Current.Build); } }
 
@@ -39,6 +37,7 @@ namespace UsbPortScout
             public string PageUrl;
         }
 
+        // Older .NET defaults may not enable TLS 1.2, so every request forces it on and sends a User-Agent.
         private static WebClient Client()
         {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
