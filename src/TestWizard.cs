@@ -182,7 +182,7 @@ namespace UsbPortScout
             _last = r;
             if (_idx < 0 || _done) return;
             foreach (var p in r.Physical) if (p.Active == null) _baseline[p.Key] = "empty";
-            var appeared = r.Physical.Where(p => p.Active != null && (!_baseline.TryGetValue(p.Key, out var b0) || b0 == "empty")).ToList();
+            var appeared = r.Physical.Where(p => p.Active != null && (!_baseline.TryGetValue(p.Key, out var was) || was == "empty")).ToList();
             _detected = appeared.Count > 0;
             if (appeared.Count == 0) { _pendingErrorKey = null; return; }   // a changed device on a busy port (e.g. BitLocker drive added) isn't a "new" port
 
