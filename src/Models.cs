@@ -56,10 +56,10 @@ namespace UsbPortScout
             var ids = new[] { product, sku, board }.Where(s => !string.IsNullOrEmpty(s)).ToList();
             Func<string, string, bool> same = (a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
             Func<string, string, bool> inside = (a, b) => a.IndexOf(b, StringComparison.OrdinalIgnoreCase) >= 0;
-            foreach (var names in new[] { same, inside })
+            foreach (var matches in new[] { same, inside })
             {
-                var m = All.FirstOrDefault(x => x.MatchStrings.Any(s => ids.Any(id => names(id, s)))
-                    || x.Family.Boards.Any(b => !string.IsNullOrEmpty(board) && names(board, b)));
+                var m = All.FirstOrDefault(x => x.MatchStrings.Any(s => ids.Any(id => matches(id, s)))
+                    || x.Family.Boards.Any(b => !string.IsNullOrEmpty(board) && matches(board, b)));
                 if (m != null) return m;
             }
             return Generic;
